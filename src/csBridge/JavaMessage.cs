@@ -45,7 +45,6 @@ namespace csBridge {
 			counter = counter + 4;
 			byte[] sid = new byte[sidLength];
 			Array.Copy(incoming, counter, sid, 0, sidLength);
-			Array.Reverse(sid);
 			streamID = Encoding.Default.GetString(sid);
 			counter = counter + sidLength;
 			
@@ -53,7 +52,6 @@ namespace csBridge {
 			counter = counter + 4;
 			byte[] desc = new byte[descLength];
 			Array.Copy(incoming, counter, desc, 0, descLength);
-			Array.Reverse(desc);
 			description = Encoding.Default.GetString(desc);
 			counter = counter + descLength;
 			
