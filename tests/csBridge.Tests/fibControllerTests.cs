@@ -13,7 +13,6 @@ namespace csBridge {
 		// fibController.Main on a task, connected over TCP to a loopback port, as the host runs it with PORT.
 		private class Connection {
 			public Task main;
-			public NetworkStream stream;
 			public BinaryReader br;
 			public BinaryWriter bw;
 
@@ -23,7 +22,7 @@ namespace csBridge {
 				string port = ((IPEndPoint) listener.LocalEndpoint).Port.ToString();
 				MethodInfo mainMethod = typeof(fibController).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
 				main = Task.Run(() => mainMethod.Invoke(null, new object[] { new string[] { port } }));
-				stream = listener.AcceptTcpClient().GetStream();
+				NetworkStream stream = listener.AcceptTcpClient().GetStream();
 				stream.ReadTimeout = 10000;
 				listener.Stop();
 				br = new BinaryReader(stream);
