@@ -35,28 +35,25 @@ namespace csBridge {
 			BinaryReader br = new BinaryReader(fromProgram);
 			BinaryWriter bw = new BinaryWriter(toProgram);
 
-			JavaMessage init = new JavaMessage(ControlMessage.INITIALIZE);
-			init.setStreamID("stream-A");
-			init.setDescription("first");
-			converse(br, bw, init);
+			converse(br, bw, request(ControlMessage.INITIALIZE, "first", new byte[0]));
 			for (int i = socket ? 1 : 0; i < args.Length; i++) {
-				JavaMessage start = new JavaMessage(ControlMessage.START_STOP);
-				start.setStreamID("stream-A");
 				long n;
-				start.setInput(long.TryParse(args[i], out n) ? tagged(ControlMessage.LONG, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(n))) : tagged(ControlMessage.STRING, Encoding.UTF8.GetBytes(args[i])));
-				converse(br, bw, start);
+				byte[] input = long.TryParse(args[i], out n) ? tagged(ControlMessage.LONG, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(n))) : tagged(ControlMessage.STRING, Encoding.UTF8.GetBytes(args[i]));
+				converse(br, bw, request(ControlMessage.START_STOP, "", input));
 			}
-			JavaMessage data = new JavaMessage(ControlMessage.DATA);
-			data.setStreamID("stream-A");
-			data.setDescription("echo");
-			data.setInput(new byte[] { 1, 2, 3 });
-			converse(br, bw, data);
-			JavaMessage status = new JavaMessage(ControlMessage.STATUS);
-			status.setStreamID("stream-A");
-			converse(br, bw, status);
+			converse(br, bw, request(ControlMessage.DATA, "echo", new byte[] { 1, 2, 3 }));
+			converse(br, bw, request(ControlMessage.STATUS, "", new byte[0]));
 
 			child.Kill();
 			child.WaitForExit();
+		}
+
+		private static JavaMessage request(int type, string description, byte[] input) {
+			JavaMessage jm = new JavaMessage(type);
+			jm.setStreamID("stream-A");
+			jm.setDescription(description);
+			jm.setInput(input);
+			return jm;
 		}
 
 		private static byte[] tagged(int tag, byte[] value) {
